@@ -82,7 +82,7 @@ internal static class BucketModel {
   }
 
   internal static GameObject MakeGeometry(RackModel.Geometry g, Transform parent, string name,
-                                          Material[] materials) {
+                                          params Material[] materials) {
     // Metal UVs are mapped only for submesh 2. Submeshes 0 and 1 keep the UVs set by the geometry.
     RackModel.MapBarrelMetalUV(g, 2);
     var mesh = new Mesh { name = name };

@@ -173,7 +173,7 @@ namespace NorleMex
                 // Finds the last ')' on the first line, where the status text is inserted inside
                 // the parentheses.
                 int close = __result.LastIndexOf(')', line - 1, line);
-                if (!disabled && close >= 0) __result = __result.Insert(close, " " + L10n.Status(false));
+                if (!disabled && close >= 0) __result = __result.Insert(close, " " + L10n.Status(0));
                 // The first-line length is measured again because the insertion above may have
                 // moved the line break.
                 line = __result.IndexOf('\n'); if (line < 0) line = __result.Length;

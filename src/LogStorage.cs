@@ -21,7 +21,7 @@ internal static class LogStorage
     /// Deletes the oldest managed log pairs until total plus reserve fits the limit, and returns
     /// the remaining total.
     /// </summary>
-    internal static long Trim(string directory, string[] active, long limit, long reserve)
+    internal static long Trim(string directory, string[] active, long limit, long reserve = PairBytes)
     {
         if (!Directory.Exists(directory)) return 0;
         var files = Directory.GetFiles(directory, "*.jsonl").Select(p => new FileInfo(p))

@@ -319,7 +319,7 @@ namespace NorleMex
             }
         }
         void OnApplicationQuit() => Diagnostics.Shutdown();
-        void OnDestroy() { Diagnostics.Shutdown(); if (harmony != null) harmony.UnpatchSelf(); }
+        void OnDestroy() { Diagnostics.Shutdown(); if (harmony != null) harmony.UnpatchAll(harmony.Id); }
 
         internal static GameObject Visual(GameObject source, Transform parent, string name)
         {

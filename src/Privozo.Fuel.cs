@@ -7,6 +7,9 @@ using UnityEngine;
 
 namespace NorleMex
 {
+    /// <summary>The supplier kinds that Privozo.Kind names.</summary>
+    internal static class Kind { internal const int Wood = 0; }
+
     public sealed class Privozo : MonoBehaviour
     {
         /// <summary>

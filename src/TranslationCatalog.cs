@@ -6,8 +6,8 @@ namespace NorleMex
     using System.IO;
 
     /// <summary>
-    /// Tab-separated table: the header row holds language names and each later row is a key
-    /// followed by one cell per language.
+    /// Tab-separated table: the header row holds one leading cell and then the keys, and each later
+    /// row is a language name followed by one cell per key.
     /// </summary>
     internal sealed class TranslationCatalog
     {
