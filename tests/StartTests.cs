@@ -1,0 +1,46 @@
+using System.IO;
+using Xunit;
+using static NorleMex.Tests.HostRun;
+
+namespace NorleMex.Tests;
+
+/// <summary>Jobs 1 to 3: loading, the pieces and the build menu.</summary>
+public class StartTests
+{
+    [Fact]
+    public void LoadWritesTheConfigAndUsesValuesEditedBeforeStart()
+    {
+        string root = Root();
+        string output = Output("", root: root);
+        Assert.Contains("[Info   :Immersive Auto Fuelers] Immersive Auto Fuelers 1.1.1 loaded.", output);
+        string file = Path.Combine(root, "config", "altarel.valheim.immersiveautofuelers.cfg");
+        string config = File.ReadAllText(file);
+        foreach (var section in new[] { "[Firewood Rack]", "[Lamplighters Barrel]", "[Brazier Scuttle]", "[Diagnostics]" })
+            Assert.Contains(section, config);
+        File.WriteAllText(file, config.Replace("Fuel radius = 12", "Fuel radius = 20"));
+        Assert.Contains("within 20 m", Answer(Output("menu", root: root), "menu"));
+    }
+
+    [Fact]
+    public void ThePiecesAreBuiltWithTheirCostsAndCanBePlaced()
+    {
+        string output = Output("menu; place piece_privozo 0 0; place piece_iaf_lamplighter_barrel 3 0; place piece_iaf_brazier_scuttle 6 0; add #3 Coal 400; show #3");
+        string menu = Answer(output, "menu");
+        Assert.Contains("piece_privozo: Firewood Rack [enabled] 30 Wood, 6 Iron, 3 Bronze at forge", menu);
+        Assert.Contains("piece_iaf_lamplighter_barrel: Lamplighter's Barrel [enabled] 1 BarrelRings, 12 Wood, 3 Bronze, 25 Resin at forge", menu);
+        Assert.Contains("piece_iaf_brazier_scuttle: Brazier Scuttle [enabled] 4 Bronze, 2 Iron, 25 Coal at forge", menu);
+        Assert.Contains("#3 piece_iaf_brazier_scuttle", output);
+        Assert.Equal("#3: 300 Coal", Answer(output, "show #3"));
+    }
+
+    [Theory]
+    [InlineData("Firewood Rack", "piece_privozo:")]
+    [InlineData("Lamplighters Barrel", "piece_iaf_lamplighter_barrel:")]
+    [InlineData("Brazier Scuttle", "piece_iaf_brazier_scuttle:")]
+    public void TheMenuFollowsTheSettingAtRunTime(string section, string piece)
+    {
+        string output = Output($"set {section}/Show in build menu=false; menu; set {section}/Show in build menu=true; menu");
+        Assert.DoesNotContain(piece, Answer(output, "menu"));
+        Assert.Contains(piece, Answer(output, "menu", 1));
+    }
+}
