@@ -102,18 +102,6 @@ public class FuelingTests
         Assert.Equal("#2: 10 Wood", Answer(output, "show #2"));
     }
 
-    /// <summary>Runs the host in this process, for checks that reach inside; answers what it printed.</summary>
-    static string InProcess(Action<Game> run)
-    {
-        var console = Console.Out;
-        var output = new System.IO.StringWriter();
-        Console.SetOut(output);
-        var game = new Game();
-        try { game.Start("offline", "--root", Root()); run(game); }
-        finally { game.Quit(); Console.SetOut(console); }
-        return output.ToString();
-    }
-
     [Fact]
     public void EqualDistanceGoesToTheLowerIdAndUnplacedFiresGetNothing()
     {

@@ -1,6 +1,8 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using NorleMex.Host;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,6 +29,18 @@ internal static class HostRun
         process.WaitForExit();
         Assert.True(process.ExitCode == 0 && error.Result.Length == 0, output + error.Result);
         return output;
+    }
+
+    /// <summary>Runs the host in this process, for checks that reach inside; answers what it printed.</summary>
+    internal static string InProcess(Action<Game> run, string role = "offline")
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        var game = new Game();
+        try { game.Start(role, "--root", Root()); run(game); }
+        finally { game.Quit(); Console.SetOut(console); }
+        return output.ToString();
     }
 
     /// <summary>What the host printed for the n-th run of a command, without the plugin's log lines.</summary>
