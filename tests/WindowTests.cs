@@ -31,4 +31,23 @@ public class WindowTests
         Assert.Equal("circle: 12", Answer(output, "ghost piece_iaf_brazier_scuttle"));
         Assert.Equal("circle: none", Answer(output, "ghost piece_chest_wood"));
     }
+
+    [Fact]
+    public void TextsFollowTheGamesLanguage()
+    {
+        string output = Output("set Firewood Rack/Fuel radius=12.5; language German; menu; place fire_pit 5 0 1; place piece_privozo 0 0; hover #1; open #2; click; close; settings; " +
+            "language Klingon; hover #1; language English; settings");
+        string menu = Answer(output, "menu");
+        Assert.Contains("piece_privozo: Brennholzgestell [enabled]", menu);
+        Assert.Contains("Hält Holz und versorgt Feuer, Öfen und Badezuber im Umkreis von 12,5 m.", menu);
+        Assert.Contains("automatisch befeuert von Brennholzgestell", Answer(output, "hover #1"));
+        Assert.Contains("Automatisches Nachlegen ausschalten", Answer(output, "hover #1"));
+        Assert.Equal("1 Lagerfeuer\n0,7 Holz pro Stunde", Answer(output, "click"));
+        string settings = Answer(output, "settings");
+        Assert.Contains("Brennholzgestell / Brennstoffradius: Wie weit, in Metern, das Bauteil zum Nachlegen reicht.", settings);
+        Assert.Contains("Diagnose / Diagnoseprotokolle aktivieren:", settings);
+        Assert.Contains("General / Show advanced: Show settings marked as advanced.", settings);
+        Assert.Contains("auto-fueled by Firewood Rack", Answer(output, "hover #1", 1));
+        Assert.Contains("Firewood Rack / Fuel radius: How far, in metres, the piece reaches to refuel.", Answer(output, "settings", 1));
+    }
 }
