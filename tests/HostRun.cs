@@ -32,13 +32,13 @@ internal static class HostRun
     }
 
     /// <summary>Runs the host in this process, for checks that reach inside; answers what it printed.</summary>
-    internal static string InProcess(Action<Game> run, string role = "offline")
+    internal static string InProcess(Action<Game> run, string role = "offline", string root = null)
     {
         var console = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
         var game = new Game();
-        try { game.Start(role, "--root", Root()); run(game); }
+        try { game.Start(role, "--root", root ?? Root()); run(game); }
         finally { game.Quit(); Console.SetOut(console); }
         return output.ToString();
     }
