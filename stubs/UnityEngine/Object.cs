@@ -234,7 +234,7 @@ namespace UnityEngine
     /// <summary>Makes the copies for Instantiate: the whole hierarchy, fields copied and inner references remapped.</summary>
     internal static class Copier
     {
-        [ThreadStatic] static Dictionary<Object, Object> map;
+        static Dictionary<Object, Object> map;
         internal static GameObject Root(Object original)
         {
             var source = original is Component c ? c.gameObject : (GameObject)original;
