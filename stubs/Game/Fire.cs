@@ -32,10 +32,10 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
         ZDO zdo = m_nview.GetZDO();
-        long now = ZNet.instance.GetTime().Ticks, last = zdo.GetLong("lastTime", now);
-        if (now == last && zdo.GetLong("lastTime") != 0) return;
+        long now = ZNet.instance.GetTime().Ticks, last = zdo.GetLong("lastTime");
+        if (now == last) return;
         zdo.Set("lastTime", now);
-        if (!IsBurning() || m_infiniteFuel || m_secPerFuel <= 0) return;
+        if (last == 0 || !IsBurning() || m_infiniteFuel || m_secPerFuel <= 0) return;
         double seconds = (now - last) / (double)TimeSpan.TicksPerSecond;
         zdo.Set(ZDOVars.s_fuel, Mathf.Clamp(zdo.GetFloat(ZDOVars.s_fuel) - (float)(seconds / m_secPerFuel), 0, m_maxFuel));
     }
