@@ -111,13 +111,14 @@ namespace NorleMex
             Diagnostics.Init(Config);
             Scuttle.Configure(Config);
             // Values from the older "Wood Keeper" section become the defaults of the new "Firewood
-            // Rack" entries. If the old section is absent, the defaults are true and 12.
-            bool oldBuild = Config.TryGetEntry(
-                "Wood Keeper", "Show in build menu", out ConfigEntry<bool> oldBuildEntry) ?
-                oldBuildEntry.Value : true;
-            float oldRadius = Config.TryGetEntry(
-                "Wood Keeper", "Fuel radius", out ConfigEntry<float> oldRadiusEntry) ?
-                oldRadiusEntry.Value : 12f;
+            // Rack" entries. If the old section is absent, the defaults are true and 12. The old
+            // entries are bound only to be read, then removed from the file and the settings list.
+            ConfigEntry<bool> oldBuildEntry = Config.Bind("Wood Keeper", "Show in build menu", true, "");
+            ConfigEntry<float> oldRadiusEntry = Config.Bind("Wood Keeper", "Fuel radius", 12f, "");
+            bool oldBuild = oldBuildEntry.Value;
+            float oldRadius = oldRadiusEntry.Value;
+            Config.Remove(oldBuildEntry.Definition);
+            Config.Remove(oldRadiusEntry.Definition);
             BuildMenu = Config.Bind(
                 "Firewood Rack",
                 "Show in build menu",

@@ -22,6 +22,20 @@ public class StartTests
     }
 
     [Fact]
+    public void TheOlderWoodKeeperSectionCarriesOverToTheRack()
+    {
+        string root = Root();
+        string file = Path.Combine(root, "config", "altarel.valheim.immersiveautofuelers.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, "[Wood Keeper]\n\nShow in build menu = false\n\nFuel radius = 30\n");
+        string output = Output("menu; set Firewood Rack/Show in build menu=true; ghost piece_privozo; settings", root: root);
+        Assert.DoesNotContain("piece_privozo:", Answer(output, "menu"));
+        Assert.Equal("circle: 30", Answer(output, "ghost piece_privozo"));
+        Assert.DoesNotContain("Wood Keeper", Answer(output, "settings") + File.ReadAllText(file));
+        Assert.Contains("Fuel radius = 30", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void ThePiecesAreBuiltWithTheirCostsAndCanBePlaced()
     {
         string output = Output("menu; place piece_privozo 0 0; place piece_iaf_lamplighter_barrel 3 0; place piece_iaf_brazier_scuttle 6 0; add #3 Coal 400; show #3");

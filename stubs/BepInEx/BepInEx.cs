@@ -182,6 +182,15 @@ namespace BepInEx.Configuration
             return entry != null;
         }
 
+        /// <summary>Drops a bound entry: it is no longer listed, found or written back.</summary>
+        public bool Remove(ConfigDefinition key)
+        {
+            bool removed = entries.RemoveAll(e => e.Definition.Section == key.Section && e.Definition.Key == key.Key) > 0;
+            stored.Remove((key.Section, key.Key));
+            Save();
+            return removed;
+        }
+
         public void Save()
         {
             foreach (var entry in entries) stored[(entry.Definition.Section, entry.Definition.Key)] = entry.GetSerializedValue();
