@@ -19,6 +19,8 @@ internal static class BucketModel {
         minY = Mathf.Min(minY, y); maxY = Mathf.Max(maxY, y);
       }
     }
+    // With no readable mesh the barrel is taken as 0 to 1 high, so the model keeps its place.
+    if (float.IsInfinity(minY)) { minY = 0; maxY = 1; }
     // The cut sits 57% of the way up the barrel's height in half-space. With minY 0 and maxY 1,
     // the cut is 0.57.
     float cut = Mathf.Lerp(minY, maxY, 0.57f);

@@ -24,7 +24,7 @@ namespace NorleMex {
             renderer.enabled=existing.Contains(renderer);
           Object.DestroyImmediate(group);
         }
-        original=prefab.GetComponentsInChildren<Renderer>(true).Where(r=>r.enabled).ToArray();
+        original=prefab.GetComponentsInChildren<Renderer>(true).Where(r=>r.enabled&&ShownIn(prefab.transform,r.transform)).ToArray();
         // The parent rack and hanging logs are carefully detailed. Consolidating them
         // into lower-material buckets is not guaranteed to match every game material.
         // Coal/Resin/Spilled are disposable geometry, so their rigid meshes can be grouped.
@@ -93,6 +93,11 @@ namespace NorleMex {
         if(original!=null)foreach(var r in original)if(r)r.enabled=true;
         Plugin.Log.LogWarning("Fueler LOD fallback preserved original visuals: "+e);
       }
+    }
+    // A renderer under an object switched off within the prefab stays hidden and is left out.
+    static bool ShownIn(Transform root,Transform t){
+      for(;t&&t!=root;t=t.parent)if(!t.gameObject.activeSelf)return false;
+      return true;
     }
     static bool HasLumpParent(Transform t){
       for(;t;t=t.parent)

@@ -6,8 +6,8 @@ namespace NorleMex
     using System.IO;
 
     /// <summary>
-    /// Tab-separated table: the header row holds one leading cell and then the keys, and each later
-    /// row is a language name followed by one cell per key.
+    /// Tab-separated table: the header row holds language names and each later row is a key
+    /// followed by one cell per language.
     /// </summary>
     internal sealed class TranslationCatalog
     {
@@ -17,6 +17,8 @@ namespace NorleMex
         internal TranslationCatalog(TextReader reader)
         {
             string[] header = reader.ReadLine().Split('\t');
+            for (int i = 1; i < header.Length; i++)
+                Languages.Add(header[i], new Dictionary<string, string>(StringComparer.Ordinal));
             string line;
             while ((line = reader.ReadLine()) != null)
             {
@@ -26,11 +28,9 @@ namespace NorleMex
                 // wrong language.
                 if (cells.Length != header.Length) throw new FormatException(
                     "Invalid translation row: " + cells[0]);
-                var values = new Dictionary<string, string>(StringComparer.Ordinal);
+                // Add throws on a duplicate key, so a repeated key with text is rejected.
                 for (int i = 1; i < header.Length; i++)
-                    if (cells[i].Length > 0) values.Add(header[i], cells[i]);
-                // Add throws on a duplicate key, so repeated rows are rejected.
-                Languages.Add(cells[0], values);
+                    if (cells[i].Length > 0) Languages[header[i]].Add(cells[0], cells[i]);
             }
             if (!Languages.ContainsKey("English")) throw new FormatException("English fallback missing.");
         }

@@ -70,7 +70,7 @@ public class RuleTests
     [Fact]
     public void TranslationsFallBackToEnglishThenToTheKey()
     {
-        var catalog = Catalog("lang|a|b|n\nEnglish|A|B|{0}\nGerman|Ä||\n");
+        var catalog = Catalog("key|English|German\na|A|Ä\nb|B|\nn|{0}|\n");
         Assert.Equal("Ä", catalog.Get("German", "a"));
         Assert.Equal("B", catalog.Get("German", "b"));
         Assert.Equal("A", catalog.Get("French", "a"));
@@ -81,8 +81,8 @@ public class RuleTests
     [Fact]
     public void TranslationTableMustBeWellFormedAndHoldEnglish()
     {
-        Assert.Throws<FormatException>(() => Catalog("lang|a|b\nEnglish|A\n"));
-        Assert.Throws<FormatException>(() => Catalog("lang|a\nGerman|Ä\n"));
+        Assert.Throws<FormatException>(() => Catalog("key|English|German\na|A\n"));
+        Assert.Throws<FormatException>(() => Catalog("key|German\na|Ä\n"));
     }
 
     static string Pair(string directory, string session, int part, int bytes)

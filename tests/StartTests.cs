@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 using static NorleMex.Tests.HostRun;
 
@@ -56,5 +58,27 @@ public class StartTests
         string output = Output($"set {section}/Show in build menu=false; menu; set {section}/Show in build menu=true; menu");
         Assert.DoesNotContain(piece, Answer(output, "menu"));
         Assert.Contains(piece, Answer(output, "menu", 1));
+    }
+
+    [Fact]
+    public void ModelsLeaveHiddenLumpsOutOfTheDistantMeshAndKeepUnreadableBarrelsInPlace()
+    {
+        InProcess(game =>
+        {
+            var scene = ZNetScene.instance;
+            var root = new GameObject("piece_test");
+            Plugin.Visual(scene.GetPrefab("Coal"), root.transform, "CoalLump0");
+            Plugin.Visual(scene.GetPrefab("Coal"), root.transform, "SpilledCoal0").SetActive(false);
+            FuelerLod.Build(root);
+            var far = root.GetComponent<LODGroup>().GetLODs()[2].renderers.Single().GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(scene.GetPrefab("Coal").GetComponent<MeshFilter>().sharedMesh.vertexCount, far.vertexCount);
+
+            var barrel = UnityEngine.Object.Instantiate(scene.GetPrefab("piece_chest_barrel"));
+            foreach (var filter in barrel.GetComponentsInChildren<MeshFilter>(true)) filter.sharedMesh.UploadMeshData(true);
+            var model = BucketModel.Create(root.transform, barrel, null, scene.GetPrefab("bar_bronze_stack"), scene.GetPrefab("Resin"));
+            Assert.Equal(Vector3.zero, model.transform.localPosition);
+            Assert.All(model.GetComponentsInChildren<MeshFilter>(true).SelectMany(f => f.sharedMesh.vertices.Select(f.transform.TransformPoint)),
+                p => Assert.True(float.IsFinite(p.x + p.y + p.z)));
+        });
     }
 }

@@ -24,7 +24,9 @@ namespace UnityEngine
         List<int[]> submeshes = new List<int[]> { new int[0] };
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
-        public bool isReadable => true;
+        public bool isReadable { get; private set; } = true;
+        /// <summary>As in Unity, a mesh marked no longer readable keeps its data from the CPU.</summary>
+        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
         public int vertexCount => positions.Count;
         public Vector3[] vertices { get => positions.ToArray(); set => positions = value.ToList(); }
         public Vector3[] normals => normalList.ToArray();
