@@ -31,7 +31,7 @@ namespace NorleMex {
     internal static void Init(ConfigFile config){
       Enabled=config.Bind("Diagnostics","Enable diagnostic logs",true,L10n.Text("cfg_logging_desc"));
       directory=Path.Combine(BepInEx.Paths.BepInExRootPath,"ImmersiveAutoFuelers-Logs");
-      try{storedBytes=LogStorage.Trim(directory,activeFiles,50L*1024*1024);}
+      try{storedBytes=LogStorage.Trim(directory,activeFiles,LogStorage.MaximumBytes);}
       catch(Exception e){Plugin.Log.LogWarning("Diagnostic log cleanup failed: "+e.Message);}
     }
     static string Escape(string s){return (s??"").Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n").Replace("\t","\\t");}
@@ -52,16 +52,16 @@ namespace NorleMex {
         long bytes=Encoding.UTF8.GetByteCount(line+Environment.NewLine);
         // An event bigger than a whole part could never fit, so it is rejected instead of rotating
         // endlessly.
-        if(bytes>5L*1024*1024)throw new IOException("Diagnostic event exceeds log part size limit.");
+        if(bytes>LogStorage.PairBytes)throw new IOException("Diagnostic event exceeds log part size limit.");
         // The 5 MB cap counts both files together. Rotating starts a new pair tagged with the
         // current event number.
-        if(pairBytes+bytes>5L*1024*1024){Close();Open();}
-        if(storedBytes+bytes>50L*1024*1024){
+        if(pairBytes+bytes>LogStorage.PairBytes){Close();Open();}
+        if(storedBytes+bytes>LogStorage.MaximumBytes){
           inventory.Flush();fuel.Flush();
-          storedBytes=LogStorage.Trim(directory,activeFiles,50L*1024*1024,bytes);
+          storedBytes=LogStorage.Trim(directory,activeFiles,LogStorage.MaximumBytes,bytes);
           // If trimming can't free enough space, the event is dropped rather than exceeding the 50
           // MB budget.
-          if(storedBytes+bytes>50L*1024*1024)return;
+          if(storedBytes+bytes>LogStorage.MaximumBytes)return;
         }
         (fueling?fuel:inventory).WriteLine(line);
         storedBytes+=bytes;pairBytes+=bytes;
@@ -72,7 +72,7 @@ namespace NorleMex {
       activeFiles=new[]{Path.Combine(directory,"inventory-"+tag+".jsonl"),Path.Combine(directory,"fueling-"+tag+".jsonl")};
       inventory=new StreamWriter(activeFiles[0]);fuel=new StreamWriter(activeFiles[1]);
       pairBytes=0;
-      storedBytes=LogStorage.Trim(directory,activeFiles,50L*1024*1024);
+      storedBytes=LogStorage.Trim(directory,activeFiles,LogStorage.MaximumBytes);
     }
     internal static void Transfer(Privozo supplier,Component target,string consumed,int count,float before,float after,float seconds){
       Write(true,"fuel_transfer",target,"supplier",Id(supplier),"supplier_type",supplier.DisplayName,"consumed",consumed,"quantity",count,"fuel_before",before,"fuel_after",after,"target_type",Utils.GetPrefabName(target.gameObject),"inventory_after",Items(supplier.GetComponent<Container>().GetInventory()));

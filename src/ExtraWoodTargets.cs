@@ -67,7 +67,7 @@ namespace NorleMex
                 // targets this stack actually serves.
                 if (Supplier(target) != stack) continue;
                 var view = target.GetComponent<ZNetView>();
-                if (view.GetZDO().GetBool("privozo_auto_fuel_disabled")) continue;
+                if (view.GetZDO().GetBool(Privozo.DisabledKey)) continue;
                 var oven = target as CookingStation;
                 float cap = oven ? oven.m_maxFuel : ((Smelter)target).m_maxFuel;
                 // Skip full stations before claiming ownership. Once OwnTarget has returned, the
@@ -109,7 +109,7 @@ namespace NorleMex
             {
                 if (Supplier(target) != stack) continue;
                 var view = target.GetComponent<ZNetView>();
-                if (view.GetZDO().GetBool("privozo_auto_fuel_disabled")) continue;
+                if (view.GetZDO().GetBool(Privozo.DisabledKey)) continue;
                 string label = localize ? L10n.ConnectionName(Utils.GetPrefabName(target.gameObject), "") : Rules.ConnectionName(Utils.GetPrefabName(target.gameObject), "");
                 // Every connected station is counted, including empty ones. Only burning stations
                 // add to the rate.
@@ -138,12 +138,12 @@ namespace NorleMex
             if (!Supported(target)) return;
             var view = target.GetComponent<ZNetView>();
             if (!view || !view.IsValid()) return;
-            view.Register("Privozo_ToggleAutoFuel", new Action<long>(sender =>
+            view.Register(Privozo.ToggleRpc, new Action<long>(sender =>
             {
                 // Only the owner writes the flag. Stations with no supplier ignore the toggle.
                 if (!view.IsOwner() || !Supplier(target)) return;
                 var zdo = view.GetZDO();
-                zdo.Set("privozo_auto_fuel_disabled", !zdo.GetBool("privozo_auto_fuel_disabled"));
+                zdo.Set(Privozo.DisabledKey, !zdo.GetBool(Privozo.DisabledKey));
             }));
         }
 
@@ -168,7 +168,7 @@ namespace NorleMex
             {
                 var target = FuelTarget(__instance);
                 if (!target || !Supplier(target) || string.IsNullOrEmpty(__result)) return;
-                bool disabled = target.GetComponent<ZNetView>().GetZDO().GetBool("privozo_auto_fuel_disabled");
+                bool disabled = target.GetComponent<ZNetView>().GetZDO().GetBool(Privozo.DisabledKey);
                 int line = __result.IndexOf('\n'); if (line < 0) line = __result.Length;
                 // Finds the last ')' on the first line, where the status text is inserted inside
                 // the parentheses.
@@ -199,7 +199,7 @@ namespace NorleMex
                     // Ownership is claimed when nobody owns the view so the RPC has someone to
                     // handle it.
                     if (!view.HasOwner()) view.ClaimOwnership();
-                    view.InvokeRPC("Privozo_ToggleAutoFuel");
+                    view.InvokeRPC(Privozo.ToggleRpc);
                     __result = true;
                 }
                 return false;

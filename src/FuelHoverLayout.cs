@@ -15,7 +15,7 @@ internal static class FuelHoverLayout
     private static void Postfix(Hud __instance)
     {
         TMP_Text? text = __instance.m_hoverName;
-        bool isFuelLink = text && text.text != null && text.text.Contains("<link=\"iaf_supplier\">");
+        bool isFuelLink = text && text.text != null && text.text.Contains(L10n.Marker);
         // Restores the saved modes once the link is gone or a different text object shows it, so
         // ordinary tooltips wrap as before.
         if (changed && (!isFuelLink || changed != text))

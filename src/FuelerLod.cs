@@ -28,7 +28,7 @@ namespace NorleMex {
         // The parent rack and hanging logs are carefully detailed. Consolidating them
         // into lower-material buckets is not guaranteed to match every game material.
         // Coal/Resin/Spilled are disposable geometry, so their rigid meshes can be grouped.
-        if(prefab.name=="piece_privozo"){
+        if(prefab.name==Plugin.PrefabName){
           Plugin.Log.LogInfo(prefab.name+" preserves original rack/log renderers at distance.");
           return;
         }

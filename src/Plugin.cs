@@ -260,14 +260,14 @@ namespace NorleMex
             {
                 var view = __instance.GetComponent<ZNetView>();
                 if (!view || !view.IsValid()) return;
-                view.Register("Privozo_ToggleAutoFuel", new System.Action<long>(sender =>
+                view.Register(Privozo.ToggleRpc, new System.Action<long>(sender =>
                 {
                     // Only the owner writes the ZDO, and only while a fueler is in range. Each
                     // call flips the flag, so two calls cancel out.
                     if (!view.IsOwner() || !Privozo.InRange(__instance)) return;
                     var zdo = view.GetZDO();
-                    zdo.Set("privozo_auto_fuel_disabled",
-                        !zdo.GetBool("privozo_auto_fuel_disabled", false));
+                    zdo.Set(Privozo.DisabledKey,
+                        !zdo.GetBool(Privozo.DisabledKey, false));
                 }));
             }
         }
@@ -279,7 +279,7 @@ namespace NorleMex
             {
                 if (string.IsNullOrEmpty(__result) || !Privozo.InRange(__instance)) return;
                 bool disabled = __instance.GetComponent<ZNetView>().GetZDO().GetBool(
-                    "privozo_auto_fuel_disabled", false);
+                    Privozo.DisabledKey, false);
                 var fueler = Privozo.Supplier(__instance);
                 // A disabled fire shows no status text. Kind 0 is passed when no supplier is
                 // found.
@@ -313,7 +313,7 @@ namespace NorleMex
                     // With no owner the RPC would reach no one, so the interacting player claims
                     // ownership first.
                     if (!view.HasOwner()) view.ClaimOwnership();
-                    view.InvokeRPC("Privozo_ToggleAutoFuel");
+                    view.InvokeRPC(Privozo.ToggleRpc);
                     __result = true;
                 }
                 return false;
