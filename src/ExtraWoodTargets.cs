@@ -14,10 +14,10 @@ namespace NorleMex
         /// </summary>
         private static readonly FieldInfo Blocked = AccessTools.Field(typeof(Smelter), "m_blockedSmoke");
         private static readonly MethodInfo OvenActive = AccessTools.Method(typeof(CookingStation), "HaveUncookedItem");
-        private static UnityEngine.Component[] cached = new UnityEngine.Component[0];
+        private static Component[] cached = new Component[0];
         private static float nextDiscovery;
 
-        internal static bool Supported(UnityEngine.Component target)
+        internal static bool Supported(Component target)
         {
             if (!target) return false;
             var oven = target as CookingStation;
@@ -29,7 +29,7 @@ namespace NorleMex
             return false;
         }
 
-        internal static Privozo Supplier(UnityEngine.Component target)
+        internal static Privozo Supplier(Component target)
         {
             if (!Supported(target)) return null;
             var view = target.GetComponent<ZNetView>();
@@ -40,14 +40,14 @@ namespace NorleMex
             return Privozo.Nearest(target.transform.position, false);
         }
 
-        private static IEnumerable<UnityEngine.Component> Targets()
+        private static IEnumerable<Component> Targets()
         {
             // Scanning the whole scene is costly, so the list of targets is rebuilt at most once
             // every five seconds of unscaled time. Between rebuilds, destroyed entries are skipped
             // rather than removed.
             if (Time.unscaledTime >= nextDiscovery)
             {
-                var found = new System.Collections.Generic.List<UnityEngine.Component>();
+                var found = new List<Component>();
                 foreach (var oven in UnityEngine.Object.FindObjectsByType<CookingStation>(FindObjectsSortMode.None))
                     if (Supported(oven)) found.Add(oven);
                 foreach (var tub in UnityEngine.Object.FindObjectsByType<Smelter>(FindObjectsSortMode.None))
@@ -78,20 +78,18 @@ namespace NorleMex
                 // the written total both start from the same value.
                 float had = view.GetZDO().GetFloat("fuel");
                 Diagnostics.Context = "fuel:" + Diagnostics.Id(stack) + "->" + Diagnostics.Id(target);
-                bool isOven = (bool)oven;
                 try
                 {
-                    bool unlimited;
                     // Take no more than the room left below the cap. For example, a cap of 10 with
                     // 7 already loaded asks for at most 3.
-                    int taken = stack.TakeWood(Rules.Room(cap, had), out unlimited);
+                    int taken = stack.TakeWood(Rules.Room(cap, had), out _);
                     if (taken <= 0) continue;
                     view.GetZDO().Set("fuel", had + taken);
                     // For a smelter the seconds per fuel unit are the seconds per product divided
                     // by the fuel per product, with the divisor held at a minimum of 1. For
                     // example, 30 s per product and 2 fuel per product gives 15 s per fuel unit.
                     Diagnostics.Transfer(stack, target, "wood family (exact items in inventory delta)", taken, had, had + taken,
-                        isOven ? oven.m_secPerFuel : ((Smelter)target).m_secPerProduct / Math.Max(1, ((Smelter)target).m_fuelPerProduct));
+                        oven ? oven.m_secPerFuel : ((Smelter)target).m_secPerProduct / Math.Max(1, ((Smelter)target).m_fuelPerProduct));
                 }
                 finally
                 {
@@ -133,7 +131,7 @@ namespace NorleMex
             }
         }
 
-        internal static void Register(UnityEngine.Component target)
+        internal static void Register(Component target)
         {
             if (!Supported(target)) return;
             var view = target.GetComponent<ZNetView>();
@@ -147,7 +145,7 @@ namespace NorleMex
             }));
         }
 
-        private static UnityEngine.Component FuelTarget(Switch sw)
+        private static Component FuelTarget(Switch sw)
         {
             var oven = sw.GetComponentInParent<CookingStation>();
             // Only the switch that adds fuel counts, not other switches on the same station.

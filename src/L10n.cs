@@ -151,8 +151,8 @@ internal static class L10n
         // The radius shown in the description falls back to 12 until the config entry exists. It
         // is formatted with the selected language's culture, so a radius of 12.5 prints as "12,5"
         // in a culture that uses a comma for decimals.
-        words["iaf_desc_rack"] = catalog.Format(selected, "rack_desc", ((Plugin.FuelRadius == null ? 12 : Plugin.Radius)).ToString("0.#", culture));
-        words["iaf_desc_lamp"] = catalog.Format(selected, "lamp_desc", ((Plugin.LampFuelRadius == null ? 12 : Plugin.LampRadius)).ToString("0.#", culture));
+        words["iaf_desc_rack"] = catalog.Format(selected, "rack_desc", (Plugin.FuelRadius == null ? 12 : Plugin.Radius).ToString("0.#", culture));
+        words["iaf_desc_lamp"] = catalog.Format(selected, "lamp_desc", (Plugin.LampFuelRadius == null ? 12 : Plugin.LampRadius).ToString("0.#", culture));
         words["iaf_desc_scuttle"] = catalog.Format(selected, "scuttle_desc", (Scuttle.Configured ? Scuttle.Radius : 12).ToString("0.#", culture));
         // Evict Valheim's lazy lookup cache so every dropdown/tooltip rebuild sees the selected words.
         object cache = Cache.GetValue(loc);

@@ -75,7 +75,7 @@ namespace NorleMex
             container = GetComponent<Container>();
             view = GetComponent<ZNetView>();
             if (GetComponent<WearNTear>() is WearNTear worn)
-                worn.m_onDestroyed = (Action)Delegate.Combine(worn.m_onDestroyed, new Action(ReturnAxe));
+                worn.m_onDestroyed += ReturnAxe;
         }
 
         private void OnEnable()
@@ -152,10 +152,10 @@ namespace NorleMex
             return best;
         }
 
-        internal System.Collections.Generic.SortedDictionary<string, int> Connections(out float woodPerHour, bool localize = true)
+        internal SortedDictionary<string, int> Connections(out float woodPerHour, bool localize = true)
         {
             woodPerHour = 0f; Rates.Clear(); Rates["Coal"] = Rates["Resin"] = Rates["Guck"] = Rates["GreydwarfEye"] = 0f;
-            var counted = new System.Collections.Generic.SortedDictionary<string, int>();
+            var counted = new SortedDictionary<string, int>();
             foreach (Fireplace fire in Targets())
             {
                 if (Supplier(fire) != this || fire.GetComponent<ZNetView>().GetZDO().GetBool(DisabledKey)) continue;
@@ -173,7 +173,7 @@ namespace NorleMex
                     if (Kind != 0) Rates[fire.m_fuelItem.name] += rate;
                 }
             }
-            NorleMex.ExtraWoodTargets.Connections(this, counted, ref woodPerHour, localize);
+            ExtraWoodTargets.Connections(this, counted, ref woodPerHour, localize);
             return counted;
         }
 
@@ -247,9 +247,9 @@ namespace NorleMex
             Targets();
             // The container's inventory is reloaded from the network before it is counted.
             Refresh.Invoke(container, null);
-            bool hasFuel = container.GetInventory().GetAllItems().Any(i => Kind != 0 ? (bool)i.m_dropPrefab && (IsScuttle ? i.m_dropPrefab.name == "Coal" || i.m_dropPrefab.name == "GreydwarfEye" : i.m_dropPrefab.name == "Resin" || i.m_dropPrefab.name == "Guck" || i.m_dropPrefab.name == "GreydwarfEye") : Rules.IsWood(i));
+            bool hasFuel = container.GetInventory().GetAllItems().Any(i => Kind != 0 ? i.m_dropPrefab && (IsScuttle ? i.m_dropPrefab.name == "Coal" || i.m_dropPrefab.name == "GreydwarfEye" : i.m_dropPrefab.name == "Resin" || i.m_dropPrefab.name == "Guck" || i.m_dropPrefab.name == "GreydwarfEye") : Rules.IsWood(i));
             if (!hasFuel) return;
-            NorleMex.ExtraWoodTargets.Fill(this);
+            ExtraWoodTargets.Fill(this);
             foreach (Fireplace fire in fires)
             {
                 // A cheap check before asking for ownership: skip fires that are full or not fed

@@ -116,7 +116,7 @@ namespace NorleMex
                 synced = false;
                 __instance.Register("IAF_RequestScuttle", new System.Action<long>(sender =>
                 {
-                    if (ZNet.instance && ZNet.instance.IsServer()) __instance.InvokeRoutedRPC(sender, "IAF_ScuttleConfig", Scuttle.menu.Value, Scuttle.radius.Value);
+                    if (ZNet.instance && ZNet.instance.IsServer()) __instance.InvokeRoutedRPC(sender, "IAF_ScuttleConfig", menu.Value, radius.Value);
                 }));
                 __instance.Register("IAF_ScuttleConfig", new System.Action<long, bool, float>((sender, enabled, range) =>
                 {
