@@ -119,9 +119,9 @@ internal static class ConnectionUi
 		{
 			// The vertical gap between the armor and weight rows, measured in the template
 			// parent's space, lets the tab sit one native row above the container weight.
-			Vector3 armorWeight = template.parent.InverseTransformPoint(gui.m_armor.transform.parent.position);
-			Vector3 encumbrance = template.parent.InverseTransformPoint(gui.m_weight.transform.parent.position);
-			spacing = Mathf.Abs(armorWeight.y - encumbrance.y);
+			Vector3 armorRow = template.parent.InverseTransformPoint(gui.m_armor.transform.parent.position);
+			Vector3 weightRow = template.parent.InverseTransformPoint(gui.m_weight.transform.parent.position);
+			spacing = Mathf.Abs(armorRow.y - weightRow.y);
 		}
 		tabRect.anchoredPosition = template.anchoredPosition + new Vector2(0, spacing);
 		tab.transform.SetSiblingIndex(template.GetSiblingIndex());

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace NorleMex;
 
-/// <summary>Turns off wrapping only for the tooltip that contains a Privozo vendor link.</summary>
+/// <summary>Turns off wrapping only for the tooltip that contains a Privozo supplier link.</summary>
 [HarmonyPatch(typeof(Hud), nameof(Hud.UpdateCrosshair))]
 internal static class FuelHoverLayout
 {

@@ -81,8 +81,8 @@ public sealed class FuelerAudit : MonoBehaviour
             // Connection scans repeat every 30 seconds; an unchanged result is still written as a
             // heartbeat so a gap in the log shows the box stopped reporting.
             nextConnections = Time.unscaledTime + 30;
-            var wk = GetComponent<Privozo>();
-            var links = wk.Connections(out float rate, false);
+            var fueler = GetComponent<Privozo>();
+            var links = fueler.Connections(out float rate, false);
             string value = string.Join(";", links.Select(p => p.Key + ":" + p.Value).ToArray());
             Diagnostics.Write(true, value == connections ? "connection_heartbeat" : "connections_changed", this,
                 "connections", value, "total", links.Values.Sum(), "active_total_rate", rate,

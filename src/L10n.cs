@@ -111,10 +111,10 @@ internal static class L10n
         }
         GameObject prefabObject = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefab) : null;
         Piece piece = prefabObject ? prefabObject.GetComponent<Piece>() : null;
-        string nameKey = piece ? NativeTerm(piece.m_name) : fallback;
+        string name = piece ? NativeTerm(piece.m_name) : fallback;
         // If the game has no usable name, because the result is empty or carries "MISSING", the
         // fixed name from Rules is used.
-        return string.IsNullOrEmpty(nameKey) || nameKey.Contains("MISSING") ? Rules.ConnectionName(prefab, fallback) : nameKey;
+        return string.IsNullOrEmpty(name) || name.Contains("MISSING") ? Rules.ConnectionName(prefab, fallback) : name;
     }
     internal static void Initialize(Harmony value)
     {

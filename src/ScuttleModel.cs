@@ -142,13 +142,13 @@ namespace NorleMex
         body.Bar(pivot, pivot + Vector3.right * side * 0.030f, 0.028f, 2);
       }
 
-      var iron = new Material(RackModel.Pick(bronze, "bronze")); iron.mainTextureScale *= 0.65f;
+      var bronzeMat = new Material(RackModel.Pick(bronze, "bronze")); bronzeMat.mainTextureScale *= 0.65f;
       var coalM = new Material(RackModel.Pick(coal, "coal"));
       if (coalM.HasProperty("_Color")) coalM.SetColor("_Color", new Color(0.28f, 0.28f, 0.28f, 1));
       var metal = RackModel.BarrelMetal(barrel);
 
       var scuttle = BucketModel.MakeGeometry(body, parent, "BrazierCoalScuttle",
-        iron, coalM, metal);
+        bronzeMat, coalM, metal);
       RoundedScuttleHandle.Create(scuttle.transform, metal);
       for (int i = 0; i < 40; i++)
       {
@@ -172,7 +172,7 @@ namespace NorleMex
       shovel.Bar(Vector3.up * 0.30f, Vector3.up * 0.62f, 0.027f, 2);
       shovel.Turned(Vector3.zero, new[] { 0.60f, 0.63f, 0.68f, 0.72f },
         new[] { 0.032f, 0.026f, 0.031f, 0.008f }, 0);
-      var shovelGo = BucketModel.MakeGeometry(shovel, scuttle.transform, "ScuttleShovel", iron, iron, metal);
+      var shovelGo = BucketModel.MakeGeometry(shovel, scuttle.transform, "ScuttleShovel", bronzeMat, bronzeMat, metal);
       shovelGo.transform.localPosition = new Vector3(0.205f, 0.060f, -0.293f);
       shovelGo.transform.localRotation = Quaternion.Euler(0, -35, 0) *
         Quaternion.Euler(-5, 0, 0);
@@ -189,7 +189,7 @@ namespace NorleMex
       }
 
       var hook = BucketModel.MakeGeometry(shovelBracket, scuttle.transform, "ShovelBracket",
-        iron, iron, metal);
+        bronzeMat, bronzeMat, metal);
       // The bracket copies the shovel's placement so the hook and the handle stay aligned.
       hook.transform.localRotation = shovelGo.transform.localRotation;
       hook.transform.localPosition = shovelGo.transform.localPosition;
@@ -262,9 +262,9 @@ namespace NorleMex
           foreach (var mat in rend.materials)
             if (mat.HasProperty("_Color")) mat.SetColor("_Color", Color.white);
       }
-      var radar = marker.GetComponent<CircleProjector>();
-      if (radar)
-        radar.m_radius = privozo.IsScuttle
+      var projector = marker.GetComponent<CircleProjector>();
+      if (projector)
+        projector.m_radius = privozo.IsScuttle
           ? Scuttle.Radius
           : privozo.IsLamp
             ? Plugin.LampRadius
