@@ -284,8 +284,6 @@ internal static class BucketModel {
           triangles.Add(capVertices); triangles.Add(capVertices + (cutCapFacesUp ? 1 : 2)); triangles.Add(capVertices + (cutCapFacesUp ? 2 : 1));
           triangles.Add(capVertices); triangles.Add(capVertices + (cutCapFacesUp ? 2 : 3)); triangles.Add(capVertices + (cutCapFacesUp ? 3 : 2));
         }
-        // The retained underside is an inward twin of the clipped geometry
-        // with reversed winding and normals.
         int underside = newVertices.Count;
         // The underside mirrors every kept polygon inward with flipped normals and reversed
         // winding. This makes the inside of the cropped barrel visible from above.

@@ -154,7 +154,6 @@ internal static class L10n
         words["iaf_desc_rack"] = catalog.Format(selected, "rack_desc", (Plugin.FuelRadius == null ? 12 : Plugin.Radius).ToString("0.#", culture));
         words["iaf_desc_lamp"] = catalog.Format(selected, "lamp_desc", (Plugin.LampFuelRadius == null ? 12 : Plugin.LampRadius).ToString("0.#", culture));
         words["iaf_desc_scuttle"] = catalog.Format(selected, "scuttle_desc", (Scuttle.Configured ? Scuttle.Radius : 12).ToString("0.#", culture));
-        // Evict Valheim's lazy lookup cache so every dropdown/tooltip rebuild sees the selected words.
         object cache = Cache.GetValue(loc);
         // Valheim's cache keeps words it has already localized, so without the eviction a tooltip
         // or dropdown could still show the previous language's text.
